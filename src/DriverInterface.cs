@@ -158,10 +158,14 @@ namespace FCTerm3
                 if (dic.IndexOfKey(pm.Command) < 0)
                 {
                     dic.Add(pm.Command, pm);
-                    // The first attribute seen for a command sets the whole register from its raw
-                    // value, even when it is a packed field; later fields are then ORed on top of
-                    // it.
+                    // The first attribute seen for a command starts the register; a packed field
+                    // is shifted and masked into place as the later fields are, which are then
+                    // ORed on top of it.
                     pm.Value = Convert.ToInt32(attr.Value);
+                    if (meta.Length == 3)
+                    {
+                        pm.Value = (pm.Value << Convert.ToInt32(meta[1])) & Convert.ToInt32(meta[2]);
+                    }
                 }
                 else
                 {
