@@ -306,21 +306,26 @@ namespace FCTerm3
             // Serial Port (COM7)" gives COM7.
             var portName = new System.Text.RegularExpressions.Regex("(COM[1-9][0-9]?[0-9]?)");
 
-            var myMC = new System.Management.ManagementClass("Win32_PnPEntity");
-            var myMOC = myMC.GetInstances();
-            // Lists every Plug and Play device; only those whose name contains a COM name are
-            // kept, with the full name as the message.
-            foreach (System.Management.ManagementObject myMO in myMOC)
+            using (var myMC = new System.Management.ManagementClass("Win32_PnPEntity"))
+            using (var myMOC = myMC.GetInstances())
             {
-                object captionO = myMO.GetPropertyValue("Name");
-                if (captionO != null)
+                // Lists every Plug and Play device; only those whose name contains a COM name are
+                // kept, with the full name as the message.
+                foreach (System.Management.ManagementObject myMO in myMOC)
                 {
-                    string caption = captionO.ToString();
-                    if (portName.IsMatch(caption))
+                    using (myMO)
                     {
-                        var pmatch = portName.Match(caption);
-                        string cp = pmatch.Value;
-                        lst.Add(new PortSelectItem(cp, caption));
+                        object captionO = myMO.GetPropertyValue("Name");
+                        if (captionO != null)
+                        {
+                            string caption = captionO.ToString();
+                            if (portName.IsMatch(caption))
+                            {
+                                var pmatch = portName.Match(caption);
+                                string cp = pmatch.Value;
+                                lst.Add(new PortSelectItem(cp, caption));
+                            }
+                        }
                     }
                 }
             }
