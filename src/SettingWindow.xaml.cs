@@ -27,7 +27,7 @@ namespace FCTerm3
         public SettingWindow()
         {
             InitializeComponent();
-            Loaded += SelectPort_Loaded;
+            Loaded += SettingWindow_Loaded;
         }
 
         #region イベント処理
@@ -36,28 +36,28 @@ namespace FCTerm3
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void SelectPort_Loaded(object sender, RoutedEventArgs e)
+        private void SettingWindow_Loaded(object sender, RoutedEventArgs e)
         {
             if (StartUp)
             {
-                btn4.Visibility = Visibility.Visible;
+                fileButton.Visibility = Visibility.Visible;
             }
             else
             {
-                btn4.Visibility = Visibility.Collapsed;
+                fileButton.Visibility = Visibility.Collapsed;
             }
 
             // Fills the port list first so the saved port is selected before the OK button state
             // is computed.
-            btn1_Click(this, new RoutedEventArgs());
-            lst0_SelectionChanged(this, null);
+            refreshButton_Click(this, new RoutedEventArgs());
+            portList_SelectionChanged(this, null);
 
             // Addresses 0 to 31, so the saved address is used directly as the list index.
             for (int i=0; i<32; ++i)
             {
-                cmb0.Items.Add(i);
+                addressComboBox.Items.Add(i);
             }
-            cmb0.SelectedIndex = Properties.Settings.Default.Address;
+            addressComboBox.SelectedIndex = Properties.Settings.Default.Address;
         }
 
         /// <summary>
@@ -65,13 +65,13 @@ namespace FCTerm3
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void btn0_Click(object sender, RoutedEventArgs e)
+        private void okButton_Click(object sender, RoutedEventArgs e)
         {
             // Only reachable with a selection, because OK is disabled while nothing is selected.
-            Properties.Settings.Default.Port = lst0.SelectedValue as string;
+            Properties.Settings.Default.Port = portList.SelectedValue as string;
 
             // The index is at most 31, so the byte cast never overflows.
-            Properties.Settings.Default.Address = (byte)cmb0.SelectedIndex;
+            Properties.Settings.Default.Address = (byte)addressComboBox.SelectedIndex;
 
             Properties.Settings.Default.Save();
             DialogResult = MessageBoxResult.OK;
@@ -83,7 +83,7 @@ namespace FCTerm3
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void btn3_Click(object sender, RoutedEventArgs e)
+        private void cancelButton_Click(object sender, RoutedEventArgs e)
         {
             this.DialogResult = MessageBoxResult.Cancel;
             Close();
@@ -94,19 +94,19 @@ namespace FCTerm3
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void btn1_Click(object sender, RoutedEventArgs e)
+        private void refreshButton_Click(object sender, RoutedEventArgs e)
         {
 
-            lst0.Items.Clear();
+            portList.Items.Clear();
             foreach (var port in SerialPort.GetPortNames())
             {
-                lst0.Items.Add(port);
+                portList.Items.Add(port);
 
                 //以前の選択肢があったら選択する
                 if (port == Properties.Settings.Default.Port)
                 {
                     // The last added item is the saved port, so it is selected by its index.
-                    lst0.SelectedIndex = lst0.Items.Count - 1;
+                    portList.SelectedIndex = portList.Items.Count - 1;
                 }
             }
         }
@@ -116,7 +116,7 @@ namespace FCTerm3
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void btn2_Click(object sender, RoutedEventArgs e)
+        private void deviceManagerButton_Click(object sender, RoutedEventArgs e)
         {
             Process.Start("devmgmt.msc");
         }
@@ -126,15 +126,15 @@ namespace FCTerm3
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void lst0_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void portList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (lst0.SelectedIndex == -1)
+            if (portList.SelectedIndex == -1)
             {
-                btn0.IsEnabled = false;
+                okButton.IsEnabled = false;
             }
             else
             {
-                btn0.IsEnabled = true;
+                okButton.IsEnabled = true;
             }
         }
 
@@ -145,7 +145,7 @@ namespace FCTerm3
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void btn4_Click(object sender, RoutedEventArgs e)
+        private void fileButton_Click(object sender, RoutedEventArgs e)
         {
             var dlgOpen = new Microsoft.Win32.OpenFileDialog();
             dlgOpen.Filter = Properties.Resources.MyFileFilter;
