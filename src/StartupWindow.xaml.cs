@@ -55,9 +55,9 @@ namespace FCTerm3
             // The first entry has no culture and stands for following the OS language.
             comboBoxLanguage.Items.Add(CultureInfoItem.FromMessage(FCTerm3.Properties.Resources.MatchWithOS));
 
-            foreach (var cultur in CultureResources.Cultures)
+            foreach (var culture in CultureResources.Cultures)
             { 
-                comboBoxLanguage.Items.Add(new CultureInfoItem(cultur.Name)); 
+                comboBoxLanguage.Items.Add(new CultureInfoItem(culture.Name)); 
             }
 
             comboBoxLanguage.SelectedIndex = 0;
@@ -66,10 +66,10 @@ namespace FCTerm3
             // matching, the OS entry stays selected.
             foreach (var item in comboBoxLanguage.Items)
             {
-                var kind = item as CultureInfoItem;
-                if(kind == null) continue;
-                if(kind.Info == null) continue;
-                if(Properties.Settings.Default.Culture == kind.Info.Name)
+                var language = item as CultureInfoItem;
+                if(language == null) continue;
+                if(language.Info == null) continue;
+                if(Properties.Settings.Default.Culture == language.Info.Name)
                 {
                     this.comboBoxLanguage.SelectedItem = item;
                 }
@@ -98,16 +98,16 @@ namespace FCTerm3
                     List<PortSelectItem> lst = ConnectList.GetPorts();
 
                     int idx = 0;
-                    foreach (var kind in lst)
+                    foreach (var port in lst)
                     {
                         this.Dispatcher.Invoke(() =>
                         {
-                            CommLists.Add(kind);
+                            CommLists.Add(port);
                         });
 
                         // The item is added before it is selected so the index already exists in
                         // the list.
-                        if (Properties.Settings.Default.Port == kind.Name)
+                        if (Properties.Settings.Default.Port == port.Name)
                         {
                             list.Dispatcher.Invoke(
                                 () => { list.SelectedIndex = idx; }
@@ -132,7 +132,7 @@ namespace FCTerm3
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void okButton_Click(object sender, RoutedEventArgs e)
         {
             if (!ExitChk()) { return; }
 
@@ -188,12 +188,12 @@ namespace FCTerm3
             return true;
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void deviceManagerButton_Click(object sender, RoutedEventArgs e)
         {
             Process.Start("devmgmt.msc");
         }
 
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void refreshButton_Click(object sender, RoutedEventArgs e)
         {
             UpdateCom();
         }
