@@ -49,7 +49,7 @@ namespace FCTerm3
             DriverVersion = "1.0";
             setting = new PortSetting
             {
-                buadrate = 9600,
+                BaudRate = 9600,
                 DataBits = 8,
                 Parity = Parity.None,
                 StopBits = StopBits.One

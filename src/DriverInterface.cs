@@ -307,7 +307,7 @@ namespace FCTerm3
 
         public struct PortSetting
         {
-            public int buadrate;
+            public int BaudRate;
             public StopBits StopBits;
             public int DataBits;
             public Parity Parity;

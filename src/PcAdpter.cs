@@ -60,7 +60,7 @@ namespace FCTerm3
                 //ループバックにチェック
                 this.Loopback = false;
 
-                Port.BaudRate = setting.buadrate;
+                Port.BaudRate = setting.BaudRate;
                 Port.Parity = setting.Parity;
                 Port.StopBits = setting.StopBits;
                 Port.NewLine = "\r\n";
