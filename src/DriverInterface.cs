@@ -95,14 +95,14 @@ namespace FCTerm3
             {
                 pm.Value = SendGetValue(0, pm.Command);
 
-                foreach (ParameterAttribute i in pm.ParameterAttributes)
+                foreach (ParameterAttribute attr in pm.ParameterAttributes)
                 {
                     // Meta is "size" for a whole register, or "size,shift,mask" for a packed
                     // field; any other count of parts stops the read.
-                    string[] meta = i.Meta.Split(',');
+                    string[] meta = attr.Meta.Split(',');
                     if (meta.Length == 1)
                     {
-                        i.Value = pm.Value.ToString();
+                        attr.Value = pm.Value.ToString();
                     }
                     else if (meta.Length == 3)
                     {
@@ -113,7 +113,7 @@ namespace FCTerm3
                         int val = pm.Value;
                         val &= mask;
                         val >>= shift;
-                        i.Value = val.ToString();
+                        attr.Value = val.ToString();
                     }
                     else
                     {
@@ -215,10 +215,10 @@ namespace FCTerm3
             // Saving to drive memory answers more slowly than a normal command, so the read
             // timeout is raised to 1000 ms just for this call and then restored. If SaveEEPROM
             // throws, the old timeout is not put back.
-            int i = adpter.Port.ReadTimeout;
+            int readTimeout = adpter.Port.ReadTimeout;
             adpter.Port.ReadTimeout = 1000;
             SaveEEPROM();
-            adpter.Port.ReadTimeout = i;
+            adpter.Port.ReadTimeout = readTimeout;
         }
 
         internal void Write(ParameterContext prm)
